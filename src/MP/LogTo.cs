@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Text;
+
+namespace BririNor
+{
+    class LogTo
+    {
+        public void LogData(String data, String path)
+        {
+            // Create a file to write to.
+            FileInfo fiLogFile = new FileInfo(path);
+            if (fiLogFile.Exists)
+            {
+                long size = fiLogFile.Length;
+                if (size > (16384*4))
+                {
+                    fiLogFile.Delete();
+                }
+            }
+
+            try
+            {
+                StreamWriter swLogFile = File.AppendText(path);
+                swLogFile.WriteLine(data);
+                swLogFile.Close();
+            }
+            catch
+            {
+                return;
+            }
+        }
+
+public bool LogValue(String[] mstr, String[] mstv, String path)
+        {//сохраняет в файл текст в заданом формате
+            FileInfo fiLogFile = new FileInfo(path);
+            fiLogFile.Delete();
+            int adds = mstr.Length;
+            int valsz = mstv.Length;
+            if (valsz == adds)
+            {
+                string[] mst = new string[valsz];
+                for (int i = 0; i < valsz; i++)
+                {
+                    mst[i] = mstr[i] + "   " + mstv[i];
+                }
+                File.AppendAllLines(path, mst, Encoding.Unicode);
+            }
+            else { return false; }
+            return true;
+        }
+
+
+        public void LogData(float data)
+        {
+            // Create a file to write to.
+            StreamWriter fiLogFile = File.CreateText("data.log");
+            fiLogFile.Write(data);
+            fiLogFile.Close();
+        }
+
+        public void LogData(byte[] data, String path)
+        {
+            if (data.Length > 2)
+            {
+
+                // Create a file to write to.
+                try
+                {
+                    FileStream fiLogFile = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                    fiLogFile.Flush();
+                    fiLogFile.Write(data, 0, data.Length);
+                    fiLogFile.Close();
+                }
+                catch { return; }
+            }
+            else
+            {
+                data[0] = 1;
+            }
+        }
+
+        public  byte[] ReadData(string path)
+        {
+            FileStream fiLogFile = File.OpenRead(path);
+            Byte[] buff = new byte[16];
+            fiLogFile.Read(buff, 0, buff.Length);
+            fiLogFile.Close();
+            return buff;
+        }
+    }
+}

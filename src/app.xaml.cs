@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace test19xx
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System.Data.SqlClient;
+
+
+namespace SupportBase
+{
+    class support_class
+    {
+    }
+}
