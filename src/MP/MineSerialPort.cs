@@ -143,7 +143,7 @@ namespace BririNor
             // 11 бит на символ: старт, 8 бит данных, четность или второй стоп, стоп
             request = frame;
             answer_length = reply_length;
-            wait_ms = (frame.Length + reply_length) * 11 * 1000L / port.BaudRate + TmT;
+            wait_ms = reply_length * 11 * 1000L / port.BaudRate + TmT;
             NeededMessage = "";
             RecFinish = false;
             bgw.RunWorkerAsync();
