@@ -140,9 +140,9 @@ namespace BririNor
                 NeededMessage = ex.Message;
                 return false;
             }
-            // 11 бит на символ: старт, 8 бит данных, четность или второй стоп, стоп
             request = frame;
             answer_length = reply_length;
+            // 11 бит на символ: старт, 8 бит данных, четность или второй стоп, стоп
             wait_ms = reply_length * 11 * 1000L / port.BaudRate + TmT;
             NeededMessage = "";
             RecFinish = false;
