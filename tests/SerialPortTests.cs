@@ -63,7 +63,7 @@ public class SerialPortTests : IClassFixture<DeviceFixture>, IDisposable
     {
         sp.RFin += () => finished.Set();
         Assert.True(sp.OpenSimple(device.Pair.App, 115200, 0, 1, 1));
-        sp.TmT = 200;
+        sp.TmT = 0;
     }
 
     public void Dispose()

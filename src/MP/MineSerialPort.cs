@@ -17,6 +17,8 @@ namespace BririNor
         private static Parity[] parity_table = new Parity[] { Parity.None, Parity.Even };
         private static int[] databits_table = new int[] { 7, 8 };
         private const int time_out = 100, crc_error = 101;
+        // время, за которое прибор начинает ответ после приема запроса, мс
+        private const int answer_time = 100;
 
         public event Mydelegate RFin;
         public int TmT = 0;
@@ -143,7 +145,7 @@ namespace BririNor
             request = frame;
             answer_length = reply_length;
             // 11 бит на символ: старт, 8 бит данных, четность или второй стоп, стоп
-            wait_ms = reply_length * 11 * 1000L / port.BaudRate + TmT;
+            wait_ms = (frame.Length + reply_length) * 11 * 1000L / port.BaudRate + answer_time + TmT;
             NeededMessage = "";
             RecFinish = false;
             bgw.RunWorkerAsync();
