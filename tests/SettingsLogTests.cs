@@ -52,6 +52,16 @@ public class SettingsLogTests : IDisposable
     }
 
     [Fact]
+    public void LogData_of_bytes_replaces_a_longer_file()
+    {
+        LogTo log = new LogTo();
+        string path = dir + "data.bin";
+        log.LogData(new byte[] { 1, 2, 3, 4, 5, 6 }, path);
+        log.LogData(new byte[] { 7, 8, 9 }, path);
+        Assert.Equal(new byte[] { 7, 8, 9 }, File.ReadAllBytes(path));
+    }
+
+    [Fact]
     public void LogValue_writes_name_value_lines_only_for_arrays_of_one_length()
     {
         LogTo log = new LogTo();

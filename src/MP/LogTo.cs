@@ -21,7 +21,7 @@ namespace BririNor
 
             try
             {
-                StreamWriter swLogFile = File.AppendText(path);
+                using StreamWriter swLogFile = File.AppendText(path);
                 swLogFile.WriteLine(data);
                 swLogFile.Close();
             }
@@ -54,12 +54,12 @@ public bool LogValue(String[] mstr, String[] mstv, String path)
         public void LogData(float data)
         {
             // Create a file to write to.
-            StreamWriter fiLogFile = File.CreateText("data.log");
+            using StreamWriter fiLogFile = File.CreateText("data.log");
             fiLogFile.Write(data);
             fiLogFile.Close();
         }
 
-        public void LogData(byte[] data, String path)
+        public bool LogData(byte[] data, String path)
         {
             if (data.Length > 2)
             {
@@ -67,24 +67,25 @@ public bool LogValue(String[] mstr, String[] mstv, String path)
                 // Create a file to write to.
                 try
                 {
-                    FileStream fiLogFile = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                    using FileStream fiLogFile = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
                     fiLogFile.Flush();
                     fiLogFile.Write(data, 0, data.Length);
                     fiLogFile.Close();
                 }
-                catch { return; }
+                catch { return false; }
+                return true;
             }
             else
             {
-                data[0] = 1;
+                return false;
             }
         }
 
         public  byte[] ReadData(string path)
         {
-            FileStream fiLogFile = File.OpenRead(path);
+            using FileStream fiLogFile = File.OpenRead(path);
             Byte[] buff = new byte[16];
-            fiLogFile.Read(buff, 0, buff.Length);
+            Array.Resize(ref buff, fiLogFile.ReadAtLeast(buff, buff.Length, false));
             fiLogFile.Close();
             return buff;
         }
