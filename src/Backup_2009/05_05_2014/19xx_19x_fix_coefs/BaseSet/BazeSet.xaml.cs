@@ -301,6 +301,7 @@ namespace _19xxBaseSet
             if (!sp.OpenSimple(aps.Com, aps.Baudrate, aps.Parity, aps.StopBits, 8))
             {
                 MessageBox.Show("Com port не найден");
+                stop_modbus();
                 return false;
                 // ошибка при открытии порта
             }
@@ -310,6 +311,7 @@ namespace _19xxBaseSet
             if (!sp.WriteMessage(address, 0x04, 0x0000, 0x0003))
             {
                 MessageBox.Show("Не удалось отправить сообщение");
+                stop_modbus();
                 return false;
             }
             return true;
@@ -428,6 +430,8 @@ namespace _19xxBaseSet
                             to_do = search_device();
                         }
                     }
+                    else
+                        to_do = search_device();
                 }
                 else
                     to_do = search_device();
@@ -437,10 +441,7 @@ namespace _19xxBaseSet
                 sp.RecFinish = false;
                 sp.TO_error = false;
                 byte[] rx = sp.ResultFin(address);
-                if (!(rx.Length == 5))
-                {
-                    to_do = search_device();
-                }
+                to_do = search_device();
             }
             if (to_do)
                 s_timer.Start();
