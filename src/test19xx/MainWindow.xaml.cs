@@ -317,7 +317,7 @@ namespace test19xx
                     MessageBox.Show("Com port not found");
                     return;
                   }
-                  if (!sp.WriteMessage(address, msg))
+                  if (msg == null || !sp.WriteMessage(address, msg))
                   {
                     MessageBox.Show("Не удалось отправить сообщение");
                   }
@@ -383,7 +383,7 @@ namespace test19xx
           if (ds.Tables["MainDT"].Rows[index_tab]["var_type"].ToString() == bits_byte)
           {
             int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][lens[3]]);
-            if ((a & (1 << bitn)) != 0)
+            if ((a & (1 << bitn)) == 0)
             {
               a |= (1 << bitn);
               ds.Tables["MainDT"].Rows[index_tab]["value"] = (byte)a;
@@ -405,7 +405,7 @@ namespace test19xx
                   MessageBox.Show("Com port not found");
                   return;
                 }
-                if (!sp.WriteMessage(address, msg))
+                if (msg == null || !sp.WriteMessage(address, msg))
                 {
                   MessageBox.Show("Не удалось отправить сообщение");
                 }
@@ -572,7 +572,7 @@ namespace test19xx
           if (ds.Tables["MainDT"].Rows[index_tab]["var_type"].ToString() == bits_byte)
           {
             int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][lens[3]]);
-            if ((a & (1 << bitn)) != 0)
+            if ((a & (1 << bitn)) == 0)
             {
               a |= (1 << bitn);
               ds.Tables["MainDT"].Rows[index_tab]["value"] = (byte)a;
@@ -1058,9 +1058,18 @@ namespace test19xx
           {
             var msg = ASetValue(index, index);
             set_status("Идет запись...", false);
-            register_write_hr[0] = index;
-            register_write_hr[1] = index;
-            write_hr = true;
+            if (ds.MainDT.Rows[index]["reg_type"].ToString() == "FR")
+            {
+              register_write_fr[0] = index;
+              register_write_fr[1] = index;
+              write_fr = true;
+            }
+            else
+            {
+              register_write_hr[0] = index;
+              register_write_hr[1] = index;
+              write_hr = true;
+            }
           }
         }
       }
@@ -1071,7 +1080,7 @@ namespace test19xx
       BindingExpression be = (sender as TextBox).GetBindingExpression(TextBox.TextProperty);
       string[] lens = be.ParentBinding.Path.Path.Split(new char[] { '[', ']' });
       int ind;
-      if (lens.Length > 0 && be.ValidationError != null && int.TryParse(lens[1], out ind))
+      if (lens.Length > 0 && be.ValidationError != null && int.TryParse(lens[1], out ind) && be.ParentBinding.Source == ds.MainDT)
       {
         ds.MainDT.Rows[ind]["value"] = ds.MainDT.Rows[ind]["value_copy"].ToString();
       }
@@ -1083,7 +1092,7 @@ namespace test19xx
       BindingExpression be = (sender as TextBox).GetBindingExpression(TextBox.TextProperty);
       string[] lens = be.ParentBinding.Path.Path.Split(new char[] { '[', ']' });
       int ind;
-      if (lens.Length > 0 && int.TryParse(lens[1], out ind))
+      if (lens.Length > 0 && int.TryParse(lens[1], out ind) && be.ParentBinding.Source == ds.MainDT)
       {
         ds.MainDT.Rows[ind]["value_copy"] = ds.MainDT.Rows[ind]["value"].ToString();
       }
@@ -1429,11 +1438,12 @@ namespace test19xx
         else if (register_amount[2] != 0 && write_fr)
         {
           byte[] msg = ASetValue(register_write_fr[0], register_write_fr[1]);
-          if (!sp.WriteMessage(address, (byte)Sel_Func.fr_register_wr, msg))
+          if (msg == null || !sp.WriteMessage(address, (byte)Sel_Func.fr_register_wr, msg))
           {
-            if (sp.NeededMessage == "bgw busy")
+            if (msg != null && sp.NeededMessage == "bgw busy")
             {
               s_timer.Start();
+              return;
             }
             else
             {
@@ -1445,11 +1455,12 @@ namespace test19xx
         else if (register_amount[0] != 0 && write_hr)
         {
           byte[] msg = ASetValue(register_write_hr[0], register_write_hr[1]);
-          if (!sp.WriteMessage(address, (byte)Sel_Func.hr_register_wr_c, msg))
+          if (msg == null || !sp.WriteMessage(address, (byte)Sel_Func.hr_register_wr_c, msg))
           {
-            if (sp.NeededMessage == "bgw busy")
+            if (msg != null && sp.NeededMessage == "bgw busy")
             {
               s_timer.Start();
+              return;
             }
             else
             {
@@ -1671,6 +1682,7 @@ namespace test19xx
         }
         int lenght = end_adress - start_adress + 1;
         byte[] msg = new byte[lenght * 2 + dt_index];
+        msg[0] = (byte)(start_adress >> 8);
         msg[1] = (byte)(start_adress);
         msg[3] = (byte)(lenght);
         msg[4] = (byte)(msg[3] * 2);
@@ -1767,8 +1779,7 @@ namespace test19xx
         {
           logto.LogData(ex.ToString(), path_log);
         }
-        byte[] buf = new byte[2] { 0xFF, 0xFF };
-        return buf;
+        return null;
       }
     }
 
