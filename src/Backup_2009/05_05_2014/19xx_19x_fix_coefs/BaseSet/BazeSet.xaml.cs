@@ -440,7 +440,6 @@ namespace _19xxBaseSet
             {
                 sp.RecFinish = false;
                 sp.TO_error = false;
-                byte[] rx = sp.ResultFin(address);
                 to_do = search_device();
             }
             if (to_do)
