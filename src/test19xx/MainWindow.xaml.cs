@@ -1481,7 +1481,7 @@ namespace test19xx
 
     #endregion
 
-    #region ќстальное
+    #region Остальное
 
     private void test_m_Click(object sender, RoutedEventArgs e)
     {
@@ -2201,7 +2201,7 @@ namespace test19xx
       double[] xks = new double[N];
       double sum = 0;
 
-      // ѕр€мой ход, получение системы, в которой матрица - верхнетреугольна€
+      // Прямой ход, получение системы, в которой матрица - верхнетреугольная
       for (int k = 0; k < N; k++)
         for (int i = k + 1; i < N; i++)
         {
@@ -2212,7 +2212,7 @@ namespace test19xx
             a_data[i, j] -= xks[i] * a_data[k, j];
         }
 
-      // ќбратный ход.  оэффициенты Okf найдены не сразу, а последовательно с использованием уже найденных коэффициентов
+      // Обратный ход. Коэффициенты Okf найдены не сразу, а последовательно с использованием уже найденных коэффициентов
       okf[N - 1] = double_data[N - 1] / a_data[N - 1, N - 1];
       for (int i = N - 1; i >= 0; i--)
       {
