@@ -431,7 +431,7 @@ namespace test19xx
             {
               if ((a & (1 << bitn)) == (1 << bitn))
               {
-                if (ds.Tables["MainDT"].Rows[index_tab]["var_specs"].ToString() == specstrings[0])
+                if (ds.Tables["MainDT"].Rows[index_tab]["var_specs"].ToString() == specstrings[(int)SpecialString.command])
                 {
                   if (Com != String.Empty || Baudrate != 0 || address != 0)
                   {
@@ -447,7 +447,7 @@ namespace test19xx
                     }
                   }
                 }
-                else if (ds.Tables["MainDT"].Rows[index_tab]["var_specs"].ToString() == specstrings[3])
+                else if (ds.Tables["MainDT"].Rows[index_tab]["var_specs"].ToString() == specstrings[(int)SpecialString.resetsrc])
                 {
                   if (bitn == 15 && ds.MainDT.Rows[index_tab]["reg_type"].ToString() == "FR")
                   {
@@ -1276,7 +1276,7 @@ namespace test19xx
         byte[] retr_bytes = sp.ResultFin(address);
         if (retr_bytes.Length > 2)
         {
-          if (retr_bytes[1] == 0x03 || retr_bytes[1] == 0x04 || 0x45 == retr_bytes[1])
+          if (retr_bytes[1] == (byte)Sel_Func.hr_register_r || retr_bytes[1] == (byte)Sel_Func.ir_register_r || retr_bytes[1] == (byte)Sel_Func.fr_register_r)
           {
             Poll_Read(start_register_number, stop_register_number, retr_bytes);
             set_status("Идет обмен...", false);
@@ -1293,7 +1293,7 @@ namespace test19xx
               sel_func = Sel_Func.ir_register_r;
             }
           }
-          else if (retr_bytes[1] == 0x06 || retr_bytes[1] == 0x10 || 0x65 == retr_bytes[1])
+          else if (retr_bytes[1] == (byte)Sel_Func.hr_register_wr_o || retr_bytes[1] == (byte)Sel_Func.hr_register_wr_c || retr_bytes[1] == (byte)Sel_Func.fr_register_wr)
           {
             set_status("Запись успешна...", false);
 
@@ -1306,7 +1306,7 @@ namespace test19xx
             {
               sel_func = Sel_Func.hr_register_r;
             }
-            if (retr_bytes[1] == 0x06 || retr_bytes[1] == 0x10)
+            if (retr_bytes[1] == (byte)Sel_Func.hr_register_wr_o || retr_bytes[1] == (byte)Sel_Func.hr_register_wr_c)
             {
               int baud_dia = baudrate_table[Convert.ToInt32(ds.Tables["MainDT"].Rows[need_data_index[(int)need_data.baudrate]]["value"].ToString())];
               byte address_dia = Convert.ToByte(ds.Tables["MainDT"].Rows[need_data_index[(int)need_data.address]]["value"].ToString());
@@ -2875,7 +2875,7 @@ namespace test19xx
           }
       }
       b.StringFormat = conts[2].Trim();
-      if (ds.Tables["MainDT"].Rows[id_in_dt]["var_specs"].ToString() == specstrings[2])
+      if (ds.Tables["MainDT"].Rows[id_in_dt]["var_specs"].ToString() == specstrings[(int)SpecialString.address])
       {
         b.ValidatesOnDataErrors = true;
         b.ValidatesOnExceptions = true;
