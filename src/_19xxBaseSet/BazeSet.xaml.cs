@@ -372,7 +372,7 @@ namespace _19xxBaseSet
                         string t1 = Convert.ToString(rx[3]*256+rx[4]);
                         string t2 = Convert.ToString(rx[5]*256+rx[6]);
                         string t3 = Convert.ToString(rx[7]*256+rx[8]);
-                        device_id = t1.ToString() + "-" + t2.ToString() + "-" + t3.ToString();
+                        device_id = t1 + "-" + t2 + "-" + t3;
                         if (device_id.Length<2)
                             device_id = "";
                         if (!search_cont)

@@ -323,8 +323,8 @@ namespace test19xx
                   }
                   else
                   {
-                    s_write_timer.Interval = TimeSpan.FromMilliseconds((double)aps.Interval);
-                    s_write_to_timer.Interval = TimeSpan.FromMilliseconds((double)(aps.Interval * 2));
+                    s_write_timer.Interval = TimeSpan.FromMilliseconds(aps.Interval);
+                    s_write_to_timer.Interval = TimeSpan.FromMilliseconds(aps.Interval * 2);
                     s_write_timer.Start();
                     s_write_to_timer.Stop();
                   }
@@ -411,8 +411,8 @@ namespace test19xx
                 }
                 else
                 {
-                  s_write_timer.Interval = TimeSpan.FromMilliseconds((double)aps.Interval);
-                  s_write_to_timer.Interval = TimeSpan.FromMilliseconds((double)(aps.Interval * 2));
+                  s_write_timer.Interval = TimeSpan.FromMilliseconds(aps.Interval);
+                  s_write_to_timer.Interval = TimeSpan.FromMilliseconds(aps.Interval * 2);
                   s_write_timer.Start();
                   s_write_to_timer.Stop();
                 }
@@ -1402,7 +1402,7 @@ namespace test19xx
       try
       {
         s_timer.Stop();
-        s_timer.Interval = TimeSpan.FromMilliseconds((double)aps.Interval);
+        s_timer.Interval = TimeSpan.FromMilliseconds(aps.Interval);
         if (!write_fr && !write_hr)
         {
           send_d++;
@@ -1800,7 +1800,7 @@ namespace test19xx
       s_write_timer = new DispatcherTimer();
       s_write_to_timer = new DispatcherTimer();
       s_sleep_timer = new DispatcherTimer();
-      s_sleep_timer.Interval = TimeSpan.FromMilliseconds((double)timer_sleep_seq);
+      s_sleep_timer.Interval = TimeSpan.FromMilliseconds(timer_sleep_seq);
       aps = new AppSet();
       if (aps != null)
       {
@@ -2189,7 +2189,7 @@ namespace test19xx
       {
         for (int j_c = 0; j_c < N; j_c++)
         {
-          output[i_r, j_c] = System.Math.Pow(@x_data[j_c], (double)(N - i_r - 1));
+          output[i_r, j_c] = System.Math.Pow(x_data[j_c], N - i_r - 1);
         }
       }
       return output;
@@ -2449,7 +2449,7 @@ namespace test19xx
       bool doktd = false;
       while (DEDT.MoveNext())
       {
-        DictionaryEntry DEA = (DictionaryEntry)DEDT.Entry;
+        DictionaryEntry DEA = DEDT.Entry;
         if (DEA.Key.ToString() == "device_tables")
         {
           try
@@ -3788,7 +3788,7 @@ namespace test19xx
       string ffml = "Tahoma";
       int fz = 11;
       Style stl = (Style)Application.Current.Resources["control_background"];
-      SetterBaseCollection scl = (SetterBaseCollection)stl.Setters;
+      SetterBaseCollection scl = stl.Setters;
       foreach (Setter S in scl)
       {
         if (S.Property.Name == "FontFamily")
