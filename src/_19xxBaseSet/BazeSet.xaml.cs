@@ -111,7 +111,6 @@ namespace _19xxBaseSet
                         list.Sort();
                         comport_cb.ItemsSource = list;
                         comport_cb.SelectedIndex = 0;
-                        tst_s = list[0].ToString();
                         tst_a = aps.Com;
 
                         for (int i = 0; i < list.Count; i++)
@@ -131,7 +130,6 @@ namespace _19xxBaseSet
                         list = new System.Collections.ArrayList();
                         list.AddRange(baudrate_table);
                         baudrate_cb.ItemsSource = list;
-                        tst_s = list[0].ToString();
                         tst_a = aps.Baudrate.ToString();
                         for (int i = 0; i < list.Count; i++)
                         {
@@ -611,7 +609,6 @@ namespace _19xxBaseSet
         //возвращает значение по true на чек боксе
         private int check_baud_counter(int cnt)
         {
-            int count = cnt;
             switch (cnt)
             {
                 case 0:
@@ -653,7 +650,7 @@ namespace _19xxBaseSet
                 case 6:
                     return cnt;// пока ищем тока до 9600
             }
-            for (int i = count; i <= baudrate_table.Length; i++)
+            for (int i = cnt; i <= baudrate_table.Length; i++)
             {
                 cnt = i;
 
@@ -731,8 +728,7 @@ namespace _19xxBaseSet
 
         private void set_chb()
         {
-            int index = parity_cb.SelectedIndex;
-            switch (index)
+            switch (parity_cb.SelectedIndex)
             {
                 case 0: chbp0.IsChecked = true; break;
                 case 1: chbp1.IsChecked = true; break;

@@ -167,7 +167,6 @@ namespace converter_rules
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            string temp = value.ToString();
             int ret_value = 0;
             if (value.ToString() != "")
             {

@@ -379,7 +379,6 @@ namespace test19xx
         if (lens.Length == 5)
         {
           int index_tab = System.Convert.ToInt32(lens[1]);
-          int bitp = System.Convert.ToInt32(be.ParentBinding.ConverterParameter);
           if (ds.Tables["MainDT"].Rows[index_tab]["var_type"].ToString() == bits_byte)
           {
             int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][lens[3]]);
@@ -568,7 +567,6 @@ namespace test19xx
         if (lens.Length == 5)
         {
           int index_tab = System.Convert.ToInt32(lens[1]);
-          int bitp = System.Convert.ToInt32(be.ParentBinding.ConverterParameter);
           if (ds.Tables["MainDT"].Rows[index_tab]["var_type"].ToString() == bits_byte)
           {
             int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][lens[3]]);
@@ -948,8 +946,7 @@ namespace test19xx
             ds.Tables[ics].Clear();
           }
         }
-        string read_id = bu;
-        switch (read_id)
+        switch (bu)
         {
           case _empty:
             {
@@ -1088,7 +1085,6 @@ namespace test19xx
 
     protected void textbox_GotFocus(object sender, RoutedEventArgs e)
     {
-      var val = (sender as TextBox).Text;
       BindingExpression be = (sender as TextBox).GetBindingExpression(TextBox.TextProperty);
       string[] lens = be.ParentBinding.Path.Path.Split(new char[] { '[', ']' });
       int ind;
@@ -1688,8 +1684,7 @@ namespace test19xx
         msg[4] = (byte)(msg[3] * 2);
         for (int jr = start; jr < amount + 1; jr++)
         {
-          int ic = 0;
-          ic = Convert.ToInt32(ds.Tables["MainDT"].Rows[jr]["reg_adr"].ToString()) - Convert.ToInt32(ds.Tables["MainDT"].Rows[start]["reg_adr"].ToString());
+          int ic = Convert.ToInt32(ds.Tables["MainDT"].Rows[jr]["reg_adr"].ToString()) - Convert.ToInt32(ds.Tables["MainDT"].Rows[start]["reg_adr"].ToString());
           string ip = "";
           string cd = ds.Tables["MainDT"].Rows[jr]["var_type"].ToString().Trim();
           switch (cd)
@@ -1827,8 +1822,7 @@ namespace test19xx
         for (int i = start_address; i <= Registe_Count; i++)
         {
           string vp = "";
-          int off = 0;
-          off = Convert.ToInt32(ds.Tables["MainDT"].Rows[i]["reg_adr"].ToString()) - Convert.ToInt32(ds.Tables["MainDT"].Rows[start_register_number]["reg_adr"].ToString());
+          int off = Convert.ToInt32(ds.Tables["MainDT"].Rows[i]["reg_adr"].ToString()) - Convert.ToInt32(ds.Tables["MainDT"].Rows[start_register_number]["reg_adr"].ToString());
           int begin_ind = 3;
           string cd = ds.Tables["MainDT"].Rows[i]["var_type"].ToString().Trim();
           int temp_i = 0;
@@ -1976,8 +1970,7 @@ namespace test19xx
     private float ConvertToFloat(byte[] data, int StartIndex)
     {
       float result;
-      int index_tmp = StartIndex + 4;
-      if (data.Length >= index_tmp)
+      if (data.Length >= StartIndex + 4)
       {
         result = BitConverter.ToSingle(new byte[4] { data[StartIndex + 3], data[StartIndex + 2], data[StartIndex + 1], data[StartIndex] }, 0);
       }
@@ -2002,8 +1995,7 @@ namespace test19xx
     private ushort ConvertToWord(byte[] data, int StartIndex)
     {
       ushort result;
-      int index_tmp = StartIndex + 2;
-      if (data.Length >= index_tmp)
+      if (data.Length >= StartIndex + 2)
       {
         result = BitConverter.ToUInt16(new byte[2] { data[StartIndex + 1], data[StartIndex] }, 0);
       }
@@ -2017,8 +2009,7 @@ namespace test19xx
     private short ConvertToSWord(byte[] data, int StartIndex)
     {
       short result;
-      int index_tmp = StartIndex + 2;
-      if (data.Length >= index_tmp)
+      if (data.Length >= StartIndex + 2)
       {
         result = BitConverter.ToInt16(new byte[2] { data[StartIndex + 1], data[StartIndex] }, 0);
       }
@@ -2050,8 +2041,7 @@ namespace test19xx
     private uint ConvertToDWord(byte[] data, int StartIndex)
     {
       uint result;
-      int index_tmp = StartIndex + 4;
-      if (data.Length >= index_tmp)
+      if (data.Length >= StartIndex + 4)
       {
         result = BitConverter.ToUInt32(new byte[4] { data[StartIndex + 3], data[StartIndex + 2], data[StartIndex + 1], data[StartIndex] }, 0);
       }
@@ -2065,8 +2055,7 @@ namespace test19xx
     private int ConvertToSDWord(byte[] data, int StartIndex)
     {
       int result;
-      int index_tmp = StartIndex + 2;
-      if (data.Length >= index_tmp)
+      if (data.Length >= StartIndex + 2)
       {
         result = BitConverter.ToInt32(new byte[4] { data[StartIndex + 3], data[StartIndex + 2], data[StartIndex + 1], data[StartIndex] }, 0);
       }
@@ -2164,8 +2153,7 @@ namespace test19xx
         {
           logto.LogData(ex.ToString(), path_log);
         }
-        int[] buf = new int[2];
-        return buf;
+        return new int[2];
       }
     }
 
@@ -3622,14 +3610,12 @@ namespace test19xx
           else
           {
             double[] sz = get_max_width_height_of_string(contr);
-            string[] out_arr = new string[6] { "", label_control, "", (sz[1] + 10).ToString(), "", "" };
-            return out_arr;
+            return new string[6] { "", label_control, "", (sz[1] + 10).ToString(), "", "" };
           }
         }
         else
         {
-          string[] out_arr = new string[1] { "" };
-          return out_arr;
+          return new string[1] { "" };
         }
       }
       catch (Exception ex)
@@ -3638,8 +3624,7 @@ namespace test19xx
         {
           logto.LogData(ex.ToString(), path_log);
         }
-        string[] retemp = new string[5] { "", "", "", "", "" };
-        return retemp;
+        return new string[5] { "", "", "", "", "" };
       }
     }
 
@@ -3800,12 +3785,10 @@ namespace test19xx
           fz = Convert.ToInt32(S.Value.ToString());
         }
       }
-      FontFamily fml = new FontFamily(ffml);
       FormattedText ftx = new FormattedText(str, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(new FontFamily(ffml), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal), fz, Brushes.Black);
       hg = ftx.Height + 10;
       wd = ftx.WidthIncludingTrailingWhitespace + 10;
-      double[] out_a = new double[2] { hg, wd };
-      return out_a;
+      return new double[2] { hg, wd };
     }
 
     private int[] get_grid_size(int id_t)
@@ -3828,8 +3811,7 @@ namespace test19xx
       }
       else
       {
-        int[] buff = new int[2];
-        return buff;
+        return new int[2];
       }
     }
 
