@@ -54,9 +54,9 @@ public bool LogValue(String[] mstr, String[] mstv, String path)
         public void LogData(float data)
         {
             // Create a file to write to.
-            using StreamWriter fiLogFile = File.CreateText("data.log");
-            fiLogFile.Write(data);
-            fiLogFile.Close();
+            using StreamWriter swLogFile = File.CreateText("data.log");
+            swLogFile.Write(data);
+            swLogFile.Close();
         }
 
         public bool LogData(byte[] data, String path)
@@ -67,10 +67,10 @@ public bool LogValue(String[] mstr, String[] mstv, String path)
                 // Create a file to write to.
                 try
                 {
-                    using FileStream fiLogFile = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
-                    fiLogFile.Flush();
-                    fiLogFile.Write(data, 0, data.Length);
-                    fiLogFile.Close();
+                    using FileStream fsLogFile = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+                    fsLogFile.Flush();
+                    fsLogFile.Write(data, 0, data.Length);
+                    fsLogFile.Close();
                 }
                 catch { return false; }
                 return true;
@@ -83,10 +83,10 @@ public bool LogValue(String[] mstr, String[] mstv, String path)
 
         public  byte[] ReadData(string path)
         {
-            using FileStream fiLogFile = File.OpenRead(path);
+            using FileStream fsLogFile = File.OpenRead(path);
             Byte[] buff = new byte[16];
-            Array.Resize(ref buff, fiLogFile.ReadAtLeast(buff, buff.Length, false));
-            fiLogFile.Close();
+            Array.Resize(ref buff, fsLogFile.ReadAtLeast(buff, buff.Length, false));
+            fsLogFile.Close();
             return buff;
         }
     }
