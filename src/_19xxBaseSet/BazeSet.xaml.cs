@@ -463,7 +463,7 @@ namespace _19xxBaseSet
                         sp.Close();
                         while (sp.IsOpen(aps.Com)) ;
                         counter = check_baud_counter(0);
-                        counter_parity = check_parityy_counter(0);
+                        counter_parity = check_parity_counter(0);
                         address = Convert.ToByte(adr_start_tb.Text);
                         if (!sp.OpenSimple(aps.Com, baudrate_table[counter], counter_parity, c_stopbits, aps.DataBits))
                         {
@@ -488,7 +488,7 @@ namespace _19xxBaseSet
                     sp.Close();
                     while (sp.IsOpen(aps.Com)) ;
                     counter = check_baud_counter(0);
-                    counter_parity = check_parityy_counter(0);
+                    counter_parity = check_parity_counter(0);
                     address = Convert.ToByte(adr_start_tb.Text);
                     if (!sp.OpenSimple(aps.Com, baudrate_table[counter], counter_parity, c_stopbits, aps.DataBits))
                     {
@@ -506,11 +506,11 @@ namespace _19xxBaseSet
                 {
                     sp.Close();
                     while (sp.IsOpen(aps.Com)) ;
-                    counter_parity = check_parityy_counter(counter_parity+1);
+                    counter_parity = check_parity_counter(counter_parity+1);
                     pb.Value++;
                     if (counter_parity == 2)
                     {
-                        counter_parity = check_parityy_counter(0);
+                        counter_parity = check_parity_counter(0);
                         counter = check_baud_counter(counter + 1);
                         if (counter < get_max_baud())
                         {
@@ -560,7 +560,7 @@ namespace _19xxBaseSet
             return true;
         }
 
-        private int check_parityy_counter(int cnt)
+        private int check_parity_counter(int cnt)
         {
             switch (cnt)
             {

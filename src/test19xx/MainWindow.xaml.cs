@@ -156,14 +156,14 @@ namespace test19xx
     readonly string[] device_id = new string[] { "", _1921, _1922, _1923, _1924, _1931, _1932, _1951, _1952, _1953, _1961, _1962, "all" };
     readonly string[] reg_control = new string[] { text_control, combo_control, check_control, led_control, ch_button_control };
 
-    private bool clicl1;
+    private bool exchange_on;
     
     private string Com = "";
     private int Baudrate = 0;
     private int StopBits = 1;
     private int Parity = 0;
     private int timer_sleep_seq = 300;
-    Grid[] gfc = null;
+    Grid[] page_grids = null;
     
     private byte address = 0;
     private int[] start_register = new int[3];
@@ -1027,12 +1027,12 @@ namespace test19xx
         if (dgr != null)
         {
           int index = Convert.ToInt32(dgr.Row["Tag"].ToString());
-          for (int i = 0; i < gfc.Length; i++)
+          for (int i = 0; i < page_grids.Length; i++)
           {
-            if (gfc[i].Visibility != System.Windows.Visibility.Collapsed)
-              gfc[i].Visibility = System.Windows.Visibility.Hidden;
+            if (page_grids[i].Visibility != System.Windows.Visibility.Collapsed)
+              page_grids[i].Visibility = System.Windows.Visibility.Hidden;
           }
-          gfc[index].Visibility = System.Windows.Visibility.Visible;
+          page_grids[index].Visibility = System.Windows.Visibility.Visible;
         }
       }
       catch (Exception ex)
@@ -1490,8 +1490,8 @@ namespace test19xx
 
     private void click_click(object sender, RoutedEventArgs e)
     {
-      clicl1 = !clicl1;
-      start_modbus(clicl1);
+      exchange_on = !exchange_on;
+      start_modbus(exchange_on);
     }
 
     private void stop_Modbus()
@@ -1815,11 +1815,11 @@ namespace test19xx
       }
     }
 
-    private void Poll_Read(int start_address, int Registe_Count, byte[] data)
+    private void Poll_Read(int start_address, int stop_register, byte[] data)
     {
       try
       {
-        for (int i = start_address; i <= Registe_Count; i++)
+        for (int i = start_address; i <= stop_register; i++)
         {
           string vp = "";
           int off = Convert.ToInt32(ds.Tables["MainDT"].Rows[i]["reg_adr"].ToString()) - Convert.ToInt32(ds.Tables["MainDT"].Rows[start_register_number]["reg_adr"].ToString());
@@ -2228,7 +2228,7 @@ namespace test19xx
         set_menu_controls();
         if (ds.MainMenu.Rows.Count > 0)
         {
-          gfc[0].Visibility = System.Windows.Visibility.Visible;
+          page_grids[0].Visibility = System.Windows.Visibility.Visible;
         }
       }
       catch (Exception ex)
@@ -2485,24 +2485,24 @@ namespace test19xx
       {
         MainGrid.Children.Clear();
       }
-      gfc = new Grid[ds.MainMenu.Rows.Count + ds.SubMenu1.Rows.Count + ds.SubMenu2.Rows.Count];
+      page_grids = new Grid[ds.MainMenu.Rows.Count + ds.SubMenu1.Rows.Count + ds.SubMenu2.Rows.Count];
       for (int i = 0; i < (ds.MainMenu.Rows.Count + ds.SubMenu1.Rows.Count + ds.SubMenu2.Rows.Count); i++)
       {
-        gfc[i] = new Grid();
-        gfc[i].Name = "gfc" + i.ToString();
-        gfc[i].HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
-        gfc[i].VerticalAlignment = System.Windows.VerticalAlignment.Stretch;
-        gfc[i].Width = double.NaN;
-        gfc[i].Height = double.NaN;
-        gfc[i].Margin = new Thickness(2);
-        gfc[i].Visibility = System.Windows.Visibility.Hidden;
-        gfc[i].ShowGridLines = false;
-        MainGrid.Children.Add(gfc[i]);
+        page_grids[i] = new Grid();
+        page_grids[i].Name = "gfc" + i.ToString();
+        page_grids[i].HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+        page_grids[i].VerticalAlignment = System.Windows.VerticalAlignment.Stretch;
+        page_grids[i].Width = double.NaN;
+        page_grids[i].Height = double.NaN;
+        page_grids[i].Margin = new Thickness(2);
+        page_grids[i].Visibility = System.Windows.Visibility.Hidden;
+        page_grids[i].ShowGridLines = false;
+        MainGrid.Children.Add(page_grids[i]);
         if (i < ds.MainMenu.Rows.Count)
         {
           if ((bool)ds.MainMenu.Rows[i]["FR"])
           {
-            gfc[i].Visibility = System.Windows.Visibility.Collapsed;
+            page_grids[i].Visibility = System.Windows.Visibility.Collapsed;
           }
           set_columns_and_rows_for_grid(i, ds.MainMenu.TableName);
         }
@@ -2545,14 +2545,14 @@ namespace test19xx
             gridCol = new ColumnDefinition();
             gridCol.Width = new GridLength();
             gridCol.MinWidth = 10;
-            gfc[menu_id].ColumnDefinitions.Add(gridCol);
+            page_grids[menu_id].ColumnDefinitions.Add(gridCol);
           }
           for (int i = 0; i < rows.Length; i++)
           {
             gridRow = new RowDefinition();
             gridRow.MinHeight = 10;
             gridRow.Height = new GridLength();
-            gfc[menu_id].RowDefinitions.Add(gridRow);
+            page_grids[menu_id].RowDefinitions.Add(gridRow);
           }
         }
       }
@@ -2612,38 +2612,38 @@ namespace test19xx
                 {
                   case label_control:
                     {
-                      set_label_to_grid(gfc[menu_id], i, j, rows[j][column_names[i]].ToString(), cs);
+                      set_label_to_grid(page_grids[menu_id], i, j, rows[j][column_names[i]].ToString(), cs);
                       break;
                     }
                   case text_control:
                     {
-                      set_textbox_to_grid(gfc[menu_id], i, j, cs);
+                      set_textbox_to_grid(page_grids[menu_id], i, j, cs);
                       break;
                     }
                   case combo_control:
                     {
-                      set_combobox_to_grid(gfc[menu_id], i, j, cs);
+                      set_combobox_to_grid(page_grids[menu_id], i, j, cs);
                       break;
                     }
                   case led_control:
                   case ch_button_control:
                     {
-                      set_led_control_to_grid(gfc[menu_id], i, j, cs);
+                      set_led_control_to_grid(page_grids[menu_id], i, j, cs);
                       break;
                     }
                   case check_control:
                     {
-                      set_check_control_to_grid(gfc[menu_id], i, j, cs);
+                      set_check_control_to_grid(page_grids[menu_id], i, j, cs);
                       break;
                     }
                   case bitsgrid_control:
                     {
-                      set_bitsgrid_control_to_grid(gfc[menu_id], i, j, cs);
+                      set_bitsgrid_control_to_grid(page_grids[menu_id], i, j, cs);
                       break;
                     }
                   case calib_button:
                     {
-                      set_calib_button_to_grid(gfc[menu_id], i, j, cs);
+                      set_calib_button_to_grid(page_grids[menu_id], i, j, cs);
                       break;
                     }
                   case calib_status:
@@ -2654,7 +2654,7 @@ namespace test19xx
                   case calib_k4:
                   case calib_k5:
                     {
-                      set_calib_status_to_grid(gfc[menu_id], i, j, cs);
+                      set_calib_status_to_grid(page_grids[menu_id], i, j, cs);
                       break;
                     }
                   case calib_control_p0:
@@ -2664,7 +2664,7 @@ namespace test19xx
                   case calib_control_p4:
                   case calib_control_p5:
                     {
-                      set_calib_control_to_grid(gfc[menu_id], i, j, cs);
+                      set_calib_control_to_grid(page_grids[menu_id], i, j, cs);
                       break;
                     }
                 }
@@ -3374,9 +3374,9 @@ namespace test19xx
         chk.Content = "Измерить";
       chk.Margin = new Thickness(2);
       chk.Width = chk.MaxWidth = mw + 10;
-      Binding b00 = new Binding();
-      b00.Source = ds.CalibDT;
-      b00.ConverterCulture = CultureInfo.CurrentCulture;
+      Binding ready_binding = new Binding();
+      ready_binding.Source = ds.CalibDT;
+      ready_binding.ConverterCulture = CultureInfo.CurrentCulture;
       if (conts[1].Trim().Contains(calib_control_p))
       {
         string pbd = conts[1].Trim();
@@ -3385,14 +3385,14 @@ namespace test19xx
         {
               string pbd_1 = strers[2].Trim();
               int bitpos = Convert.ToInt32(pbd_1.Substring(1, 1));
-              b00.ConverterParameter = bitpos;
-              b00.Converter = new BitsWordConverter();
-              b00.Path = new System.Windows.PropertyPath("DefaultView[" + id_in_dt.ToString() + "][points_ready]");
+              ready_binding.ConverterParameter = bitpos;
+              ready_binding.Converter = new BitsWordConverter();
+              ready_binding.Path = new System.Windows.PropertyPath("DefaultView[" + id_in_dt.ToString() + "][points_ready]");
         }
       }
-      b00.Mode = BindingMode.TwoWay;
-      b00.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-      chk.SetBinding(ToggleButton.IsCheckedProperty, b00);
+      ready_binding.Mode = BindingMode.TwoWay;
+      ready_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+      chk.SetBinding(ToggleButton.IsCheckedProperty, ready_binding);
       chk.Checked += new RoutedEventHandler(calib_checkbox_Checked);
       chk.Unchecked += new RoutedEventHandler(calib_checkbox_Unchecked);
       Grid.SetColumn(chk, 0);
@@ -3408,27 +3408,27 @@ namespace test19xx
       tbt.VerticalContentAlignment = System.Windows.VerticalAlignment.Center;
       tbt.AutoWordSelection = false;
       tbt.MouseDoubleClick += new MouseButtonEventHandler(tbx_MouseDoubleClick);
-      Binding b222 = new Binding();
-      b222.Source = ds.CalibDT;
-      b222.ConverterParameter = "";
-      b222.ValidatesOnDataErrors = true;
-      b222.NotifyOnValidationError = true;
-      b222.ValidationRules.Add(new FloatValidationRule());
+      Binding point_binding = new Binding();
+      point_binding.Source = ds.CalibDT;
+      point_binding.ConverterParameter = "";
+      point_binding.ValidatesOnDataErrors = true;
+      point_binding.NotifyOnValidationError = true;
+      point_binding.ValidationRules.Add(new FloatValidationRule());
       if (conts[1].Trim().Contains(calib_control_p))
       {
         string pbd = conts[1].Trim();
         string[] strers = pbd.Split(new char[] { '_' });
         if (strers.Length == 3)
         {
-          b222.Path = new System.Windows.PropertyPath("DefaultView[" + id_in_dt.ToString() + "][" + strers[2] + "]");
+          point_binding.Path = new System.Windows.PropertyPath("DefaultView[" + id_in_dt.ToString() + "][" + strers[2] + "]");
         }
       }
-      b222.Mode = BindingMode.TwoWay;
-      b222.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-      b222.ValidatesOnDataErrors = true;
-      b222.NotifyOnValidationError = true;
-      b222.ValidationRules.Add(new FloatValidationRule());
-      tbt.SetBinding(TextBox.TextProperty, b222);
+      point_binding.Mode = BindingMode.TwoWay;
+      point_binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+      point_binding.ValidatesOnDataErrors = true;
+      point_binding.NotifyOnValidationError = true;
+      point_binding.ValidationRules.Add(new FloatValidationRule());
+      tbt.SetBinding(TextBox.TextProperty, point_binding);
       tbt.IsReadOnly = false;
       tbt.GotFocus += new RoutedEventHandler(textbox_GotFocus);
       tbt.LostFocus += new RoutedEventHandler(textbox_LostFocus);
