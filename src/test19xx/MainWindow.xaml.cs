@@ -3849,9 +3849,6 @@ namespace test19xx
       center_form();
     }
 
-    #region enmms
-    #endregion
-
     #region tester
     private void test_menu_Click(object sender, RoutedEventArgs e)
     {
