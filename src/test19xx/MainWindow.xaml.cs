@@ -198,7 +198,7 @@ namespace test19xx
       try
       {
         this.InitializeComponent();
-        ds = (datasets.DataSet1)base.FindResource("dataSet1");
+        ds = (datasets.DataSet1)FindResource("dataSet1");
         if (!speed_load)
         {
           test_m.Visibility = System.Windows.Visibility.Collapsed;
