@@ -289,14 +289,14 @@ namespace test19xx
       {
         BindingExpression be = (sender as ToggleButton).GetBindingExpression(ToggleButton.IsCheckedProperty);
         string path = be.ParentBinding.Path.Path;
-        string[] lens = path.Split(new char[] { '[', ']' });
-        if (lens.Length == 5)
+        string[] path_parts = path.Split(new char[] { '[', ']' });
+        if (path_parts.Length == 5)
         {
-          int index_tab = System.Convert.ToInt32(lens[1]);
+          int index_tab = System.Convert.ToInt32(path_parts[1]);
           int bitn = System.Convert.ToInt32(be.ParentBinding.ConverterParameter);
           if (ds.Tables["MainDT"].Rows[index_tab]["var_type"].ToString() == bits_byte)
           {
-            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][lens[3]]);
+            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][path_parts[3]]);
             a &= ~(1 << bitn);
             ds.Tables["MainDT"].Rows[index_tab]["value"] = (byte)a;
             if (!amode)
@@ -334,7 +334,7 @@ namespace test19xx
           }
           else if (ds.Tables["MainDT"].Rows[index_tab]["var_type"].ToString() == bits_word)
           {
-            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][lens[3]]);
+            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][path_parts[3]]);
             a &= ~(1 << bitn);
             ds.Tables["MainDT"].Rows[index_tab]["value"] = (ushort)a;
             if ((bool)ds.MainDT.Rows[index_tab]["reg_write"] && !amode)
@@ -375,13 +375,13 @@ namespace test19xx
         BindingExpression be = (sender as ToggleButton).GetBindingExpression(ToggleButton.IsCheckedProperty);
         string path = be.ParentBinding.Path.Path;
         int bitn = System.Convert.ToInt32(be.ParentBinding.ConverterParameter);
-        string[] lens = path.Split(new char[] { '[', ']' });
-        if (lens.Length == 5)
+        string[] path_parts = path.Split(new char[] { '[', ']' });
+        if (path_parts.Length == 5)
         {
-          int index_tab = System.Convert.ToInt32(lens[1]);
+          int index_tab = System.Convert.ToInt32(path_parts[1]);
           if (ds.Tables["MainDT"].Rows[index_tab]["var_type"].ToString() == bits_byte)
           {
-            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][lens[3]]);
+            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][path_parts[3]]);
             if ((a & (1 << bitn)) == 0)
             {
               a |= (1 << bitn);
@@ -420,7 +420,7 @@ namespace test19xx
           }
           else if (ds.Tables["MainDT"].Rows[index_tab]["var_type"].ToString() == bits_word)
           {
-            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][lens[3]]);
+            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][path_parts[3]]);
             if ((a & (1 << bitn)) == 0)
             {
               a |= (1 << bitn);
@@ -494,14 +494,14 @@ namespace test19xx
       {
         BindingExpression be = (sender as ToggleButton).GetBindingExpression(ToggleButton.IsCheckedProperty);
         string path = be.ParentBinding.Path.Path;
-        string[] lens = path.Split(new char[] { '[', ']' });
-        if (lens.Length == 5)
+        string[] path_parts = path.Split(new char[] { '[', ']' });
+        if (path_parts.Length == 5)
         {
-          int index_tab = System.Convert.ToInt32(lens[1]);
+          int index_tab = System.Convert.ToInt32(path_parts[1]);
           int bitn = System.Convert.ToInt32(be.ParentBinding.ConverterParameter);
           if (ds.Tables["MainDT"].Rows[index_tab]["var_type"].ToString() == bits_byte)
           {
-            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][lens[3]]);
+            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][path_parts[3]]);
             a &= ~(1 << bitn);
             ds.Tables["MainDT"].Rows[index_tab]["value"] = (byte)a;
             if ((bool)ds.MainDT.Rows[index_tab]["reg_write"] && !amode)
@@ -522,7 +522,7 @@ namespace test19xx
           }
           else if (ds.Tables["MainDT"].Rows[index_tab]["var_type"].ToString() == bits_word)
           {
-            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][lens[3]]);
+            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][path_parts[3]]);
             a &= ~(1 << bitn);
             ds.Tables["MainDT"].Rows[index_tab]["value"] = (ushort)a;
             if ((bool)ds.MainDT.Rows[index_tab]["reg_write"] && !amode)
@@ -563,13 +563,13 @@ namespace test19xx
         BindingExpression be = (sender as ToggleButton).GetBindingExpression(ToggleButton.IsCheckedProperty);
         string path = be.ParentBinding.Path.Path;
         int bitn = System.Convert.ToInt32(be.ParentBinding.ConverterParameter);
-        string[] lens = path.Split(new char[] { '[', ']' });
-        if (lens.Length == 5)
+        string[] path_parts = path.Split(new char[] { '[', ']' });
+        if (path_parts.Length == 5)
         {
-          int index_tab = System.Convert.ToInt32(lens[1]);
+          int index_tab = System.Convert.ToInt32(path_parts[1]);
           if (ds.Tables["MainDT"].Rows[index_tab]["var_type"].ToString() == bits_byte)
           {
-            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][lens[3]]);
+            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][path_parts[3]]);
             if ((a & (1 << bitn)) == 0)
             {
               a |= (1 << bitn);
@@ -593,7 +593,7 @@ namespace test19xx
           }
           else if (ds.Tables["MainDT"].Rows[index_tab]["var_type"].ToString() == bits_word)
           {
-            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][lens[3]]);
+            int a = System.Convert.ToInt32(ds.Tables["MainDT"].Rows[index_tab][path_parts[3]]);
             if ((a & (1 << bitn)) == 0)
             {
               a |= (1 << bitn);
@@ -639,10 +639,10 @@ namespace test19xx
           BindingExpression be = (sender as CheckBox).GetBindingExpression(ToggleButton.IsCheckedProperty);
           string path = be.ParentBinding.Path.Path;
           int bitn = System.Convert.ToInt32(be.ParentBinding.ConverterParameter);
-          string[] lens = path.Split(new char[] { '[', ']' });
-          if (lens.Length == 5)
+          string[] path_parts = path.Split(new char[] { '[', ']' });
+          if (path_parts.Length == 5)
           {
-            int ind = System.Convert.ToInt32(lens[1]);
+            int ind = System.Convert.ToInt32(path_parts[1]);
             int ready_points;
             if (String.IsNullOrEmpty(ds.CalibDT.Rows[ind]["points_ready"].ToString())) ready_points = 0;
             else ready_points = System.Convert.ToInt32(ds.CalibDT.Rows[ind]["points_ready"].ToString());
@@ -675,10 +675,10 @@ namespace test19xx
           BindingExpression be = (sender as CheckBox).GetBindingExpression(ToggleButton.IsCheckedProperty);
           string path = be.ParentBinding.Path.Path;
           int bitn = System.Convert.ToInt32(be.ParentBinding.ConverterParameter);
-          string[] lens = path.Split(new char[] { '[', ']' });
-          if (lens.Length == 5)
+          string[] path_parts = path.Split(new char[] { '[', ']' });
+          if (path_parts.Length == 5)
           {
-            int ind = System.Convert.ToInt32(lens[1]);
+            int ind = System.Convert.ToInt32(path_parts[1]);
             int ind_mdt = System.Convert.ToInt32(ds.CalibDT.Rows[ind]["MDTId"].ToString());
             int ready_points;
             if (String.IsNullOrEmpty(ds.CalibDT.Rows[ind]["points_ready"].ToString())) ready_points = 0;
@@ -938,7 +938,7 @@ namespace test19xx
           log_file.Delete();
         }
         int ics;
-        string bu = (sender as ComboBox).SelectedValue.ToString();
+        string selected_id = (sender as ComboBox).SelectedValue.ToString();
         for (ics = 0; ics < ds.Tables.Count; ics++)
         {
           if (ds.Tables[ics].Rows.Count > 0)
@@ -946,7 +946,7 @@ namespace test19xx
             ds.Tables[ics].Clear();
           }
         }
-        switch (bu)
+        switch (selected_id)
         {
           case _empty:
             {
@@ -955,57 +955,57 @@ namespace test19xx
             }
           case _1921:
             {
-              read_table(bu);
+              read_table(selected_id);
               break;
             }
           case _1922:
             {
-              read_table(bu);
+              read_table(selected_id);
               break;
             }
           case _1923:
             {
-              read_table(bu);
+              read_table(selected_id);
               break;
             }
           case _1924:
             {
-              read_table(bu);
+              read_table(selected_id);
               break;
             }
           case _1931:
             {
-              read_table(bu);
+              read_table(selected_id);
               break;
             }
           case _1932:
             {
-              read_table(bu);
+              read_table(selected_id);
               break;
             }
           case _1951:
             {
-              read_table(bu);
+              read_table(selected_id);
               break;
             }
           case _1952:
             {
-              read_table(bu);
+              read_table(selected_id);
               break;
             }
           case _1953:
             {
-              read_table(bu);
+              read_table(selected_id);
               break;
             }
           case _1961:
             {
-              read_table(bu);
+              read_table(selected_id);
               break;
             }
           case _1962:
             {
-              read_table(bu);
+              read_table(selected_id);
               break;
             }
         }
@@ -1075,9 +1075,9 @@ namespace test19xx
     protected void textbox_LostFocus(object sender, RoutedEventArgs e)
     {
       BindingExpression be = (sender as TextBox).GetBindingExpression(TextBox.TextProperty);
-      string[] lens = be.ParentBinding.Path.Path.Split(new char[] { '[', ']' });
+      string[] path_parts = be.ParentBinding.Path.Path.Split(new char[] { '[', ']' });
       int ind;
-      if (lens.Length > 0 && be.ValidationError != null && int.TryParse(lens[1], out ind) && be.ParentBinding.Source == ds.MainDT)
+      if (path_parts.Length > 0 && be.ValidationError != null && int.TryParse(path_parts[1], out ind) && be.ParentBinding.Source == ds.MainDT)
       {
         ds.MainDT.Rows[ind]["value"] = ds.MainDT.Rows[ind]["value_copy"].ToString();
       }
@@ -1086,9 +1086,9 @@ namespace test19xx
     protected void textbox_GotFocus(object sender, RoutedEventArgs e)
     {
       BindingExpression be = (sender as TextBox).GetBindingExpression(TextBox.TextProperty);
-      string[] lens = be.ParentBinding.Path.Path.Split(new char[] { '[', ']' });
+      string[] path_parts = be.ParentBinding.Path.Path.Split(new char[] { '[', ']' });
       int ind;
-      if (lens.Length > 0 && int.TryParse(lens[1], out ind) && be.ParentBinding.Source == ds.MainDT)
+      if (path_parts.Length > 0 && int.TryParse(path_parts[1], out ind) && be.ParentBinding.Source == ds.MainDT)
       {
         ds.MainDT.Rows[ind]["value_copy"] = ds.MainDT.Rows[ind]["value"].ToString();
       }
@@ -1704,8 +1704,8 @@ namespace test19xx
               }
             case bits_word:
               {
-                byte[] mew = ConvertFromWord(Convert.ToUInt16(ds.Tables["MainDT"].Rows[jr]["value"].ToString()));
-                Array.Copy(mew, 0, msg, dt_index + ic * 2, mew.Length);
+                byte[] value_bytes = ConvertFromWord(Convert.ToUInt16(ds.Tables["MainDT"].Rows[jr]["value"].ToString()));
+                Array.Copy(value_bytes, 0, msg, dt_index + ic * 2, value_bytes.Length);
                 break;
               }
             case us_byte:
@@ -1736,32 +1736,32 @@ namespace test19xx
               }
             case us_word:
               {
-                byte[] mew = ConvertFromWord(Convert.ToUInt16(ds.Tables["MainDT"].Rows[jr]["value"].ToString()));
-                Array.Copy(mew, 0, msg, dt_index + ic * 2, mew.Length);
+                byte[] value_bytes = ConvertFromWord(Convert.ToUInt16(ds.Tables["MainDT"].Rows[jr]["value"].ToString()));
+                Array.Copy(value_bytes, 0, msg, dt_index + ic * 2, value_bytes.Length);
                 break;
               }
             case s_word:
               {
-                byte[] mew = ConvertFromWord(Convert.ToInt16(ds.Tables["MainDT"].Rows[jr]["value"].ToString()));
-                Array.Copy(mew, 0, msg, dt_index + ic * 2, mew.Length);
+                byte[] value_bytes = ConvertFromWord(Convert.ToInt16(ds.Tables["MainDT"].Rows[jr]["value"].ToString()));
+                Array.Copy(value_bytes, 0, msg, dt_index + ic * 2, value_bytes.Length);
                 break;
               }
             case us_dword:
               {
-                byte[] mew = ConvertFromDWord(Convert.ToUInt32(ds.Tables["MainDT"].Rows[jr]["value"].ToString()));
-                Array.Copy(mew, 0, msg, dt_index + ic * 2, mew.Length);
+                byte[] value_bytes = ConvertFromDWord(Convert.ToUInt32(ds.Tables["MainDT"].Rows[jr]["value"].ToString()));
+                Array.Copy(value_bytes, 0, msg, dt_index + ic * 2, value_bytes.Length);
                 break;
               }
             case s_dword:
               {
-                byte[] mew = ConvertFromDWord(Convert.ToInt32(ds.Tables["MainDT"].Rows[jr]["value"].ToString()));
-                Array.Copy(mew, 0, msg, dt_index + ic * 2, mew.Length);
+                byte[] value_bytes = ConvertFromDWord(Convert.ToInt32(ds.Tables["MainDT"].Rows[jr]["value"].ToString()));
+                Array.Copy(value_bytes, 0, msg, dt_index + ic * 2, value_bytes.Length);
                 break;
               }
             case s_float:
               {
-                byte[] mew = ConvertFromFloat((float)Convert.ToDouble(ds.Tables["MainDT"].Rows[jr]["value"]));
-                Array.Copy(mew, 0, msg, dt_index + ic * 2, mew.Length);
+                byte[] value_bytes = ConvertFromFloat((float)Convert.ToDouble(ds.Tables["MainDT"].Rows[jr]["value"]));
+                Array.Copy(value_bytes, 0, msg, dt_index + ic * 2, value_bytes.Length);
                 break;
               }
           }
@@ -3379,12 +3379,12 @@ namespace test19xx
       ready_binding.ConverterCulture = CultureInfo.CurrentCulture;
       if (conts[1].Trim().Contains(calib_control_p))
       {
-        string pbd = conts[1].Trim();
-        string[] strers = pbd.Split(new char[] { '_' });
-        if (strers.Length == 3)
+        string control_name = conts[1].Trim();
+        string[] name_parts = control_name.Split(new char[] { '_' });
+        if (name_parts.Length == 3)
         {
-              string pbd_1 = strers[2].Trim();
-              int bitpos = Convert.ToInt32(pbd_1.Substring(1, 1));
+              string point_name = name_parts[2].Trim();
+              int bitpos = Convert.ToInt32(point_name.Substring(1, 1));
               ready_binding.ConverterParameter = bitpos;
               ready_binding.Converter = new BitsWordConverter();
               ready_binding.Path = new System.Windows.PropertyPath("DefaultView[" + id_in_dt.ToString() + "][points_ready]");
@@ -3416,11 +3416,11 @@ namespace test19xx
       point_binding.ValidationRules.Add(new FloatValidationRule());
       if (conts[1].Trim().Contains(calib_control_p))
       {
-        string pbd = conts[1].Trim();
-        string[] strers = pbd.Split(new char[] { '_' });
-        if (strers.Length == 3)
+        string control_name = conts[1].Trim();
+        string[] name_parts = control_name.Split(new char[] { '_' });
+        if (name_parts.Length == 3)
         {
-          point_binding.Path = new System.Windows.PropertyPath("DefaultView[" + id_in_dt.ToString() + "][" + strers[2] + "]");
+          point_binding.Path = new System.Windows.PropertyPath("DefaultView[" + id_in_dt.ToString() + "][" + name_parts[2] + "]");
         }
       }
       point_binding.Mode = BindingMode.TwoWay;
@@ -3506,12 +3506,12 @@ namespace test19xx
       }
       if(conts[1].Trim().Contains(calib_k))
       {
-        string pbd = conts[1].Trim();
-        string[] strers = pbd.Split(new char[] { '_' });
-        if (strers.Length == 2)
+        string control_name = conts[1].Trim();
+        string[] name_parts = control_name.Split(new char[] { '_' });
+        if (name_parts.Length == 2)
         {
           b.StringFormat = conts[2];
-          b.Path = new System.Windows.PropertyPath("DefaultView[" + id_in_dt.ToString() + "][" + strers[1] + "]");
+          b.Path = new System.Windows.PropertyPath("DefaultView[" + id_in_dt.ToString() + "][" + name_parts[1] + "]");
         }
       }
       b.Mode = BindingMode.TwoWay;
