@@ -2489,7 +2489,7 @@ namespace test19xx
       for (int i = 0; i < (ds.MainMenu.Rows.Count + ds.SubMenu1.Rows.Count + ds.SubMenu2.Rows.Count); i++)
       {
         page_grids[i] = new Grid();
-        page_grids[i].Name = "gfc" + i.ToString();
+        page_grids[i].Name = "page_grid" + i.ToString();
         page_grids[i].HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
         page_grids[i].VerticalAlignment = System.Windows.VerticalAlignment.Stretch;
         page_grids[i].Width = double.NaN;
